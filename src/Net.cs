@@ -8,7 +8,6 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppFishNet;
 using Il2CppFishNet.Object;
 using Il2CppFishNet.Connection;
-using UI = UnityEngine.UI;
 
 namespace S1WantedStars;
 

@@ -71,12 +71,12 @@ internal static class Remote
             case "R": // Rocket
                 if (p.Length < 8) break;
                 Fx.Add(new RocketFx(new Vector3(Net.F(p[2]), Net.F(p[3]), Net.F(p[4])),
-                                    new Vector3(Net.F(p[5]), Net.F(p[6]), Net.F(p[7]))));
+                                    new Vector3(Net.F(p[5]), Net.F(p[6]), Net.F(p[7])), null));
                 break;
 
             case "N": // Nuke call
                 if (p.Length < 6) break;
-                Fx.Add(new NukeFx(new Vector3(Net.F(p[2]), Net.F(p[3]), Net.F(p[4])), Net.F(p[5])));
+                Fx.Add(new NukeFx(new Vector3(Net.F(p[2]), Net.F(p[3]), Net.F(p[4])), Net.F(p[5]), null));
                 break;
 
             case "HX": // Helicopter left

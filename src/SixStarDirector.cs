@@ -464,12 +464,12 @@ internal sealed class SixStarDirector
         // calls are 60° apart, each placed 0.8 m above the ground height at its own point, and
         // pass 60 × NukeDamage.
         var mul = WantedMod.Inst.NukeDamage.Value;
-        Net.Explode(at + Vector3.up * 0.5f, 24f, 260f * mul, 4f, bigVisual: false);
+        Net.Explode(at + Vector3.up * 0.5f, 24f, 260f * mul, 4f, los: false);
         for (int i = 0; i < 6; i++)
         {
             var p = at + Quaternion.Euler(0f, i * 60f, 0f) * new Vector3(0f, 0f, 15f);
             p.y = Fx.GroundY(p, at.y) + 0.8f;
-            Net.Explode(p, 10f, 60f * mul, 2f, bigVisual: true);
+            Net.Explode(p, 10f, 60f * mul, 2f, los: true);
         }
     }
 }

@@ -384,21 +384,21 @@ namespace S1WantedStars
 
             // The laser is a unit-length cube in world space. Laser stretches its z scale to the
             // beam length, so it must not inherit the helicopter's transform.
-            var laserGo = Fx.Part(PrimitiveType.Cube, null, pos, new Vector3(0.05f, 0.05f, 1f), Vector3.zero, Fx.Mat(new Color(1f, 0.05f, 0.05f), emit: true));
+            var laserGo = Fx.Part(PrimitiveType.Cube, null, pos, new Vector3(0.05f, 0.05f, 1f), Vector3.zero, Fx.Mat(new Color(1f, 0.05f, 0.05f), glow: true));
             laserGo.SetActive(false);
             _laser = laserGo.transform;
 
             var light = Fx.Root("Searchlight", Vector3.zero).transform;
             light.SetParent(r, false);
             light.localPosition = new Vector3(0f, -1.0f, 2.2f);
-            Fx.Part(PrimitiveType.Cylinder, light, Vector3.zero, new Vector3(0.45f, 0.12f, 0.45f), new Vector3(90, 0, 0), Fx.Mat(new Color(1f, 1f, 0.92f), emit: true));
+            Fx.Part(PrimitiveType.Cylinder, light, Vector3.zero, new Vector3(0.45f, 0.12f, 0.45f), new Vector3(90, 0, 0), Fx.Mat(new Color(1f, 1f, 0.92f), glow: true));
             Fx.AddLight(light.gameObject, LightType.Spot, new Color(1f, 0.97f, 0.88f), 60f, 160f, 22f);
             _light = light;
 
-            Fx.Part(PrimitiveType.Sphere, r, new Vector3(-2.45f, -0.2f, 0.4f), Vector3.one * 0.18f, Vector3.zero, Fx.Mat(Color.red, emit: true));
-            Fx.Part(PrimitiveType.Sphere, r, new Vector3(2.45f, -0.2f, 0.4f), Vector3.one * 0.18f, Vector3.zero, Fx.Mat(Color.green, emit: true));
+            Fx.Part(PrimitiveType.Sphere, r, new Vector3(-2.45f, -0.2f, 0.4f), Vector3.one * 0.18f, Vector3.zero, Fx.Mat(Color.red, glow: true));
+            Fx.Part(PrimitiveType.Sphere, r, new Vector3(2.45f, -0.2f, 0.4f), Vector3.one * 0.18f, Vector3.zero, Fx.Mat(Color.green, glow: true));
             // Only the tail beacon's renderer is kept, so Tick can switch it on and off.
-            _beacon = Fx.Part(PrimitiveType.Sphere, r, new Vector3(0f, 2.45f, -8.0f), Vector3.one * 0.22f, Vector3.zero, Fx.Mat(new Color(1f, 0.1f, 0.1f), emit: true)).GetComponent<Renderer>();
+            _beacon = Fx.Part(PrimitiveType.Sphere, r, new Vector3(0f, 2.45f, -8.0f), Vector3.one * 0.22f, Vector3.zero, Fx.Mat(new Color(1f, 0.1f, 0.1f), glow: true)).GetComponent<Renderer>();
 
             Fx.Source(Root, 1f, 420f, true, Fx.Rotor);
             // This second source has no clip; Shot plays gunfire on it as one-shots.
@@ -495,7 +495,7 @@ namespace S1WantedStars
             _vel = (to - from).normalized * Speed;
             _go = Fx.Root("S1WS_Rocket", from);
             Fx.Part(PrimitiveType.Cylinder, _go.transform, Vector3.zero, new Vector3(0.16f, 0.55f, 0.16f), new Vector3(90, 0, 0), Fx.Mat(new Color(0.75f, 0.75f, 0.72f)));
-            Fx.Part(PrimitiveType.Sphere, _go.transform, new Vector3(0f, 0f, -0.6f), Vector3.one * 0.35f, Vector3.zero, Fx.Mat(new Color(1f, 0.55f, 0.1f), emit: true));
+            Fx.Part(PrimitiveType.Sphere, _go.transform, new Vector3(0f, 0f, -0.6f), Vector3.one * 0.35f, Vector3.zero, Fx.Mat(new Color(1f, 0.55f, 0.1f), glow: true));
             Fx.AddLight(_go, LightType.Point, new Color(1f, 0.6f, 0.2f), 4f, 10f, 30f);
             _go.transform.rotation = Quaternion.LookRotation(_vel);
             Fx.PlayAt(Fx.Whoosh, from, 1f, 250f);

@@ -13,12 +13,13 @@ using System.Collections.Generic;
 using HarmonyLib;
 using MelonLoader;
 using UnityEngine;
-using Il2CppInterop.Runtime.InteropTypes.Fields;
 
 using Il2CppScheduleOne.Law;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Police;
 using Il2CppScheduleOne.UI;
+
+[assembly: MelonInfo(typeof(S1WantedStars.WantedMod), "S1WantedStars", "1.0.0", "S1WantedStars")]
 
 namespace S1WantedStars;
 
@@ -252,7 +253,7 @@ public class WantedMod : MelonMod
         _downedOfficers.Clear();
         _pendingCopDowns.Clear();
         _heatCooldown.Clear();
-        try { Six.SetActive(false); } catch { }
+        try { Six.SetActive(false, null); } catch { }
     }
 
     public override void OnUpdate()
@@ -749,5 +750,17 @@ internal static class Patch_Accuracy
         var m = WantedMod.Inst;
         if (m == null || !m.Enabled.Value || !WantedMod.IsLocal(__instance)) return;
         __result *= m.AccuracyMultiplier;
+    }
+}
+
+[HarmonyPatch(typeof(PlayerCrimeData), nameof(PlayerCrimeData.AddCrime))]
+internal static class Patch_AddCrime
+{
+    /// <summary>
+    /// Hands each crime recorded on the local player to OnCrimeAdded, which adds heat while wanted.
+    /// </summary>
+    private static void Postfix(PlayerCrimeData __instance, Crime crime)
+    {
+        if (WantedMod.Inst != null && WantedMod.IsLocal(__instance)) WantedMod.Inst.OnCrimeAdded(crime);
     }
 }
