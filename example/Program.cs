@@ -178,7 +178,10 @@ public static class Host
                 else Local.RpcLogic___ReceiveValue_3214932186(Local.Owner, Channel, a[2]);
                 break;
             case "scene" when a.Length == 2:
-                // The old scene's objects go; the host's world is rebuilt in place.
+                // The old scene's objects go; the host's world is rebuilt in place, and the new
+                // scene starts the local crime data afresh: pursuit None, no crimes, just sighted.
+                Local.CrimeData.TimeoutPursuit();
+                Local.CrimeData.TimeSinceSighted = 0f;
                 foreach (var go in GameObject.Live.ToArray())
                     if (!World.Contains(go) && !go.transform.IsChildOf(Ui.transform)) UnityEngine.Object.Destroy(go);
                 Mod.OnSceneWasLoaded(0, a[1]);

@@ -267,7 +267,7 @@ public class JobTests : World
     [Fact]
     public void ASceneLoadClearsEverything()
     {
-        Do("sighted on", "player 2 10 0 0", "from 2 H|5|0|40|0|0|0|0|1|0|0|0");
+        Do("pursuit Arresting", "sighted on", "player 2 10 0 0", "from 2 H|5|0|40|0|0|0|0|1|0|0|0");
         Press("PageUp", 6);
         for (int i = 0; i < 900 && NukeFx.Incoming.Count == 0; i++) Host.Frame();
         Do("scene Other");
@@ -276,7 +276,8 @@ public class JobTests : World
         Assert.Empty(NukeFx.Incoming);
         Assert.False(Mod.Six.Active);
         Assert.False(Alive("S1WS_AttackHeli"));
-        Run(1);
+        Run(10);
         Assert.False(Alive("S1WS_AttackHeli"));
+        Assert.Equal((0, L.None), (Mod.Stars, Level));
     }
 }
