@@ -180,9 +180,10 @@ internal sealed class NukeFx : Fx.IEffect
         Fx.Add(new Fx.Flash(Target + Vector3.up * 10f, new Color(1f, 0.85f, 0.6f), 60f, 450f, 3f));
         Fx.PlayAt(Fx.Boom, Target, 1f, 1200f);
         StarHud.NukeFlash(Target);
-        // Exceptions from the callback are swallowed, after the mushroom, flash, boom and HUD
+        // Exceptions from the callback are logged, after the mushroom, flash, boom and HUD
         // flash have already been started.
-        try { _onDetonate?.Invoke(Target); } catch { }
+        try { _onDetonate?.Invoke(Target); }
+        catch (Exception ex) { WantedMod.Inst.LoggerInstance.Warning($"Nuke strike error: {ex.Message}"); }
     }
 
     public void Kill()
