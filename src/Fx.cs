@@ -1,8 +1,6 @@
-using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
-using S1 = Il2CppScheduleOne;
 
 namespace S1WantedStars;
 

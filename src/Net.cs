@@ -4,9 +4,7 @@ using S1 = Il2CppScheduleOne;
 using UnityEngine;
 using MelonLoader;
 using HarmonyLib;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppFishNet;
-using Il2CppFishNet.Object;
 using Il2CppFishNet.Connection;
 
 namespace S1WantedStars;

@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using Il2CppScheduleOne.PlayerScripts;
-using MelonLoader;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;

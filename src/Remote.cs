@@ -7,14 +7,9 @@
  * burst, and drops ghosts whose model is gone or whose "H" messages stopped. Forget empties the
  * table on scene load.
  */
-using System;
 using System.Collections.Generic;
-using HarmonyLib;
-using MelonLoader;
 using UnityEngine;
 using Il2CppScheduleOne.PlayerScripts;
-
-
 
 namespace S1WantedStars;
 

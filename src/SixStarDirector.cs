@@ -9,7 +9,6 @@
  */
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.PlayerScripts;
-using MelonLoader;
 using UnityEngine;
 
 namespace S1WantedStars;
