@@ -160,8 +160,7 @@ internal static class Fx
     private static AudioClip Clip(string name, float[] data)
     {
         var clip = AudioClip.Create(name, data.Length, 1, Rate, false);
-        var arr = new Il2CppStructArray<float>(data);
-        clip.SetData(arr, 0);
+        clip.SetData(new Il2CppStructArray<float>(data), 0);
         clip.hideFlags = HideFlags.DontUnloadUnusedAsset;
         return clip;
     }

@@ -453,8 +453,8 @@ namespace S1WantedStars
         public void Shot(Vector3 end)
         {
             var from = Muzzle;
-            Fx.Add<Fx.Beam>(new Fx.Beam(from, end, 0.09f, new Color(1f, 0.85f, 0.35f), 0.05f));
-            Fx.Add<Fx.Flash>(new Fx.Flash(from, new Color(1f, 0.7f, 0.3f), 6f, 12f, 0.06f));
+            Fx.Add(new Fx.Beam(from, end, 0.09f, new Color(1f, 0.85f, 0.35f), 0.05f));
+            Fx.Add(new Fx.Flash(from, new Color(1f, 0.7f, 0.3f), 6f, 12f, 0.06f));
             // Any exception from the one-shot is swallowed, so the beam and flash already queued
             // still show.
             try { _gunAudio.PlayOneShot(Fx.Gun, 0.9f); } catch { }
@@ -538,7 +538,7 @@ namespace S1WantedStars
 
             if (hit || _t > 6f)
             {
-                Fx.Add<Fx.Flash>(new Fx.Flash(_pos, new Color(1f, 0.6f, 0.2f), 20f, 25f, 0.4f));
+                Fx.Add(new Fx.Flash(_pos, new Color(1f, 0.6f, 0.2f), 20f, 25f, 0.4f));
                 for (var i = 0; i < 5; i++) Fx.Smoke(_pos + UnityEngine.Random.insideUnitSphere * 1.5f, 3f, 2.5f);
                 // The callback runs inside a try block, so an exception in it cannot stop this
                 // tick from returning false and ending the effect.

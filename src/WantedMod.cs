@@ -198,7 +198,7 @@ public class WantedMod : MelonMod
             description: "Scales the time between nuke waves (about 20 s).");
         Net.Patch(HarmonyInstance, LoggerInstance);
         LoggerInstance.Msg(
-            $"Loaded. Wanted stars active" + (DebugKeys.Value
+            "Loaded. Wanted stars active" + (DebugKeys.Value
                 ? $" (test keys: {KeyRaise.Value} / {KeyLower.Value} / {KeyClear.Value})."
                 : "."));
     }
@@ -329,7 +329,7 @@ public class WantedMod : MelonMod
         }
 
         // Only real police pursuit counts (Searching/Pursuing), not idle patrol noticing you.
-        if ((int)lvl >= (int)PlayerCrimeData.EPursuitLevel.Searching) _engaged = true;
+        if (lvl >= PlayerCrimeData.EPursuitLevel.Searching) _engaged = true;
 
         // Raise stars from recorded crimes and from the game's own pursuit level.
         if (Time.time > _graceUntil)
@@ -361,7 +361,7 @@ public class WantedMod : MelonMod
         Six.SetActive(Stars >= 6, Player.Local);
 
         // Line of sight: in real pursuit and sighted by the police within the last second.
-        bool visible = (int)lvl >= (int)PlayerCrimeData.EPursuitLevel.Searching
+        bool visible = lvl >= PlayerCrimeData.EPursuitLevel.Searching
                        && cd.TimeSinceSighted < 1f;
 
         // From the sixth star the helicopter looks too; either one seeing counts.
@@ -465,7 +465,7 @@ public class WantedMod : MelonMod
     /// </summary>
     internal static string CrimeKey(Crime c)
     {
-        try { return ((Il2CppSystem.Object)c).GetIl2CppType().Name; }
+        try { return c.GetIl2CppType().Name; }
         catch { return ""; }
     }
 
@@ -666,7 +666,7 @@ public class WantedMod : MelonMod
             _engaged = true;
             _graceUntil = Time.time + 1.5f;
             cd.RecordLastKnownPosition(true);
-            if ((int)cd.CurrentPursuitLevel < (int)LevelFor(Stars))
+            if (cd.CurrentPursuitLevel < LevelFor(Stars))
                 cd.SetPursuitLevel(LevelFor(Stars));
             return;
         }
