@@ -137,7 +137,7 @@ internal static class Fx
     /// <summary>Y coordinate of the ground under a point (ray 120 m up, 400 m down).</summary>
     public static float GroundY(Vector3 p, float fallback)
     {
-        if (Physics.Raycast(p + Vector3.up * 120f, Vector3.down, out RaycastHit h, 400f, -5, QueryTriggerInteraction.Ignore))
+        if (Physics.Raycast(p + Vector3.up * 120f, Vector3.down, out RaycastHit h, 400f, SixStarDirector.SolidMask, QueryTriggerInteraction.Ignore))
             return h.point.y;
         return fallback;
     }

@@ -295,11 +295,11 @@ internal sealed class MushroomFx : Fx.IEffect
             // and all of them turn at 6° per second.
             bool head = i >= 7;
             // two stacked belts: a wide mid belt + a merged head riding up inside it at `cappeak`
-            var heighta = i * (head ? 120f : 51.42857f) + _t * 6f;
+            var angle = i * (head ? 120f : 51.42857f) + _t * 6f;
             // Head lobes orbit at 45% of the belt radius and sit 0.35 × capSize above the stem
             // top.
             float reach = head ? cappeak * 0.45f : cappeak;
-            _cap[i].localPosition = Quaternion.Euler(0, heighta, 0) * new Vector3(0, 0, reach)
+            _cap[i].localPosition = Quaternion.Euler(0, angle, 0) * new Vector3(0, 0, reach)
                  + Vector3.up * (stemH + (head ? capSize * 0.35f : 0f));
             _cap[i].localScale = new Vector3(capSize, capSize * 0.75f, capSize);
         }

@@ -22,7 +22,7 @@ internal sealed class SixStarDirector
     /// <summary>
     /// Layer 2 is Unity's built-in Ignore Raycast layer.
     /// </summary>
-    private const int SolidMask = ~(1 << 2); // every layer except Ignore Raycast
+    internal const int SolidMask = ~(1 << 2); // every layer except Ignore Raycast
 
     public bool Active { get; private set; }
     /// <summary>
@@ -391,13 +391,13 @@ internal sealed class SixStarDirector
         {
             var start = pod == 0 ? _heli.PodLeft : _heli.PodRight;
             // Lead the target a little for their current speed, then a little miss.
-            var tof = Vector3.Distance(start, player) / 65f;
+            var tof = Vector3.Distance(start, player) / RocketFx.Speed;
             var aim = player + _playerVel * tof + UnityEngine.Random.insideUnitSphere * 3f;
             aim.y = Fx.GroundY(aim, player.y);
 
             // The local rocket calls Net.Explode at its hit point, and the "R" message carries the
             // same start and aim for the others.
-            Fx.Add(new RocketFx(start, aim, hit => Net.Explode(hit, Fall, 55f, 1.5f, true)));
+            Fx.Add(new RocketFx(start, aim, hit => Net.Explode(hit, 6.5f, 55f, 1.5f, true)));
             Net.Broadcast(Net.Fmt("R", me, start.x, start.y, start.z, aim.x, aim.y, aim.z));
         }
     }

@@ -513,7 +513,7 @@ namespace S1WantedStars
             // The ray covers only this frame's step and ignores trigger colliders and layer 2,
             // Unity's Ignore Raycast layer. Without an onHit callback there is no collision test,
             // only the target and timeout checks.
-            if (_onHit != null && Physics.Raycast(_pos, _vel.normalized, out var rh, step.magnitude, ~(1 << 2), QueryTriggerInteraction.Ignore))
+            if (_onHit != null && Physics.Raycast(_pos, _vel.normalized, out var rh, step.magnitude, SixStarDirector.SolidMask, QueryTriggerInteraction.Ignore))
             {
                 hit = true;
                 np = rh.point;
